@@ -6,7 +6,7 @@ dotnet build -c Release -nologo -v q || exit 1
 exe=bin/Release/net48/ClipboardRelayServer.exe
 url=http://localhost:32888
 tmp=$(mktemp -d)
-passed=0; failed=0; xsel_pid=
+passed=0; failed=0
 
 check() { # name, expected, actual
   if [ "$2" = "$3" ]; then passed=$((passed + 1)); echo "ok: $1"
@@ -35,7 +35,7 @@ check "the server logs each RawUrl" "/set/" "$(sed -n 2p "$tmp/out")"
 timeout 30 mono "$exe" > "$tmp/second" 2>&1
 check "a second instance can't take the port" "Access denied." "$(cut -d' ' -f1,2 "$tmp/second")"
 
-[ -n "$xsel_pid" ] && kill "$xsel_pid" 2>/dev/null
+kill "$xsel_pid" 2>/dev/null
 kill "$server_pid"; wait
 rm -rf "$tmp"
 echo "$passed passed, $failed failed"
