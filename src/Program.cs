@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace ClipboardRelayServer {
@@ -34,17 +35,29 @@ namespace ClipboardRelayServer {
                 if (request.RawUrl.StartsWith("/get/")) {
                     response.ContentType = "text/plain";
                     using (StreamWriter writer = new StreamWriter(response.OutputStream)) {
-                        writer.Write(Clipboard.GetText());
+                        try {
+                            writer.Write(Clipboard.GetText());
+                        }
+                        catch (ExternalException) {
+                            response.StatusCode = (int)HttpStatusCode.InternalServerError;
+                        }
                     }
                 }
                 else if (request.RawUrl.StartsWith("/set/")) {
                     using (StreamReader reader = new StreamReader(request.InputStream)) {
                         string text = reader.ReadToEnd();
-                        if (text.Length > 0) {
-                            Clipboard.SetText(text);
+                        try {
+                            if (text.Length > 0) {
+                                Clipboard.SetText(text);
+                            }
+                            else {
+                                Clipboard.Clear();
+                            }
                         }
-                        else {
-                            Clipboard.Clear();
+                        catch (ExternalException) {
+                            response.StatusCode = (int)HttpStatusCode.InternalServerError;
+                            response.Close();
+                            continue;
                         }
                     }
                     using (StreamWriter writer = new StreamWriter(response.OutputStream)) {
