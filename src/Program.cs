@@ -43,6 +43,9 @@ namespace ClipboardRelayServer {
                         }
                     }
                 }
+                else if (request.RawUrl.StartsWith("/set/") && request.Headers["Origin"] != null) {
+                    response.StatusCode = (int)HttpStatusCode.Forbidden;
+                }
                 else if (request.RawUrl.StartsWith("/set/")) {
                     using (StreamReader reader = new StreamReader(request.InputStream)) {
                         string text = reader.ReadToEnd();

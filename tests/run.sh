@@ -22,6 +22,8 @@ read -r server_pid DISPLAY XAUTHORITY < "$tmp/env"; export DISPLAY XAUTHORITY
 text=$'first line\nsecond line'
 check "/set/ answers ok" "ok" "$(curl -s --data-binary "$text" "$url/set/")"
 check "/get/ answers the text set" "$text" "$(curl -s "$url/get/")"
+check "/set/ from a web page (with Origin) answers 403" "403 $text" \
+  "$(curl -s -o /dev/null -w '%{http_code}' -H 'Origin: http://example.org' -d 'from a page' "$url/set/") $(curl -s "$url/get/")"
 
 printf 'from another program' | xsel -b -i -n & xsel_pid=$!
 sleep 1
